@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Collections.Specialized;
+
+public partial class whatsappwebhook : System.Web.UI.Page
+{
+    FunciotnClass FunctionClassObj = new FunciotnClass();
+    string CID = "56";
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        String jsondata = "";
+        String Headers = "";
+        try
+        {
+
+            foreach (string key in System.Web.HttpContext.Current.Request.Headers.AllKeys)
+            {
+                Headers += key + ":" + System.Web.HttpContext.Current.Request.Headers[key] + "##";
+            }
+            using (System.IO.StreamReader stream = new System.IO.StreamReader(Request.InputStream))
+            {
+                jsondata = stream.ReadToEnd();
+            }
+
+            jsondata = jsondata + System.Web.HttpContext.Current.Request.QueryString;
+            if (Request.Form["media_type"] != null && Request.Form["from"] != null && Request.Form["to"] != null)
+            {
+                if (Request.Form["media_type"] == "document" || Request.Form["media_type"] == "image" || Request.Form["media_type"] == "video")
+                {
+                    System.Collections.Specialized.NameValueCollection collection = System.Web.HttpUtility.ParseQueryString(jsondata);
+                    if (!IsPlainName(Request.Form["from"]))
+                    {
+                        throw new ArgumentException("Invalid sender.");
+                    }
+                    string path = "UploadFiles\\" + Request.Form["from"];
+                    if (!Directory.Exists(MapPath(path)))
+                    {
+                        Directory.CreateDirectory(System.Web.HttpContext.Current.Server.MapPath(path));
+                    }
+                    string ext = System.Web.HttpUtility.UrlDecode(Request.Form["content_type"]);
+                    string filename = System.Web.HttpUtility.UrlDecode(collection["media_data"]);
+                    string subtype = ext.Substring(ext.IndexOf("/") + 1);
+                    if (!IsPlainName(subtype))
+                    {
+                        throw new ArgumentException("Invalid content type.");
+                    }
+                    string path1 = path + "\\" + DateTime.Now.ToString("yyyyMMddHHmmss") + "Whatsapp." + subtype;
+                    File.WriteAllBytes(Server.MapPath(path1), Convert.FromBase64String(collection["media_data"]));
+                    ChatHub.SendMsgToAgentOmni(System.Web.HttpContext.Current.Request.Url.ToString().Replace("/whatsappwebhook.aspx", "") + "/" + path1.Replace("\\", "/"), "whatsapp", Request.Form["from"], Request.Form["to"], CID, "", "");
+                    File.WriteAllText(Server.MapPath(path + "\\txtcontent.txt"), jsondata);
+                }
+                else
+                {
+                    ChatHub.SendMsgToAgentOmni(DecodeUtf(Request.Form["text"]), "whatsapp", Request.Form["from"], Request.Form["to"], CID, "", "");
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Headers = ex.Message;
+
+        }
+        finally
+        {
+            FunctionClassObj.ExecuteCommand("INSERT INTO FacebookWebHook_Log (Log_Date,json_Data,Headers) VALUES(GETDATE(),N'" + jsondata.Replace("'", "''") + "','" + Headers.Replace("'", "") + "')");
+        }
+    }
+
+    private static bool IsPlainName(string name)
+    {
+        return !string.IsNullOrEmpty(name)
+            && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+            && name.Trim('.').Length > 0;
+    }
+
+    public string DecodeUtf(string txt)
+    {
+        char[] myChar = txt.ToArray();
+        byte[] myByte = new byte[myChar.Length];
+        for (int i = 0; i < myChar.Length; i++)
+        {
+            myByte[i] = Convert.ToByte(myChar[i]);
+        }        
+        return System.Text.Encoding.UTF8.GetString(myByte);
+    }
+    public byte[] DecodeUtfByte(string txt)
+    {
+        char[] myChar = txt.ToArray();
+        byte[] myByte = new byte[myChar.Length];
+        for (int i = 0; i < myChar.Length; i++)
+        {
+           
+            myByte[i]= Convert.ToByte(myChar[i]);
+        }       
+        return myByte;
+    }
+}
