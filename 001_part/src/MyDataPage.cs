@@ -1,0 +1,3 @@
+public class MyDataPage : System.Web.UI.Page
+{
+}
