@@ -601,7 +601,7 @@ public class ChatHub : Hub
     }
     public static void GetXmlFile(string date, string message, string sendby, string sessionid, string agentsessionid, string Chat_Type)
     {
-        string chatFolder = System.IO.Path.GetFullPath(HttpContext.Current.Server.MapPath(@"\chat\"));
+        string chatFolder = System.IO.Path.GetFullPath(HttpContext.Current.Server.MapPath(@"~/chat/"));
         string cFile = System.IO.Path.GetFullPath(System.IO.Path.Combine(chatFolder, sessionid + "_" + agentsessionid + ".xml"));
         string fileFolder = System.IO.Path.GetDirectoryName(cFile);
         if (fileFolder == null || !string.Equals(fileFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar), chatFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))

@@ -114,7 +114,7 @@ public partial class ClientChat : System.Web.UI.Page
     public static string GetChatLog(string sessionid, string agentsessionid)
     {
         FunciotnClass FunctionClassObj = new FunciotnClass();
-        string chatFolder = Path.GetFullPath(HttpContext.Current.Server.MapPath("./Chat/"));
+        string chatFolder = Path.GetFullPath(HttpContext.Current.Server.MapPath("./chat/"));
         if (!chatFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
         {
             chatFolder += Path.DirectorySeparatorChar;
