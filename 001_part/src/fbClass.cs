@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 public class fbClass
 {
     FunciotnClass FunctionClassObj = new FunciotnClass();
+    static string GraphUrl = System.Configuration.ConfigurationManager.AppSettings["FacebookGraphUrl"] ?? "https://graph.facebook.com/";
     public fbClass()
     {
 
@@ -31,7 +32,7 @@ public class fbClass
                 dt = FunctionClassObj.GetData("SELECT *,ISNULL(DATEDIFF(DD,Last_Update,GETDATE()),0) LastUpdateDays FROM OMNI_SETUP WHERE FB_PAGE_ID='" + EscapeSql(dt.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
             }
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
 
 
             httpWebRequest.ContentType = "application/json";
@@ -116,7 +117,7 @@ public class fbClass
                 dt = FunctionClassObj.GetData("SELECT *,ISNULL(DATEDIFF(DD,Last_Update,GETDATE()),0) LastUpdateDays FROM OMNI_SETUP WHERE FB_PAGE_ID='" + EscapeSql(dt.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
             }
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
 
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
@@ -182,7 +183,7 @@ public class fbClass
             }
 
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/me/messages?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString());
 
 
             httpWebRequest.ContentType = "application/json";
@@ -237,7 +238,7 @@ public class fbClass
 
 
             DataTable dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + CommentId + "/comments?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
 
 
             httpWebRequest.ContentType = "application/json";
@@ -291,8 +292,8 @@ public class fbClass
         try
         {
             DataTable dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
-            apiurl = "https://graph.facebook.com/" + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
+            apiurl = GraphUrl + Comment_Id + "?method=delete&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
 
 
             httpWebRequest.ContentType = "application/json";
@@ -340,7 +341,7 @@ public class fbClass
         try
         {
             DataTable dt = GetOmniDetail(Page_ID);
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/" + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + UserId + "?fields=first_name,last_name&access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "");
 
 
             httpWebRequest.ContentType = "application/json";
@@ -388,7 +389,7 @@ public class fbClass
         string apiurl = "";
         try
         {
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/v4.0/"+ dtFbDetails.Rows[0]["Fb_User_Id"].ToString() + "/accounts?access_token="+ dtFbDetails.Rows[0]["Fb_Page_Access_Token"]);
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "v4.0/"+ dtFbDetails.Rows[0]["Fb_User_Id"].ToString() + "/accounts?access_token="+ dtFbDetails.Rows[0]["Fb_Page_Access_Token"]);
 
 
             httpWebRequest.ContentType = "application/json";
@@ -437,7 +438,7 @@ public class fbClass
         {
 
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://graph.facebook.com/YOUR_PAGE_ID/messages?access_token=YOUR_PAGE_ACCESS_TOKEN");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(GraphUrl + "YOUR_PAGE_ID/messages?access_token=YOUR_PAGE_ACCESS_TOKEN");
 
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
@@ -547,7 +548,7 @@ public class fbClass
                 try
                 {
                     DataTable dt = FunctionClassObj.GetData("SELECT * FROM OMNI_SETUP WHERE FB_PAGE_ID='" + EscapeSql(Page_ID) + "'");
-                    apiurl = "https://graph.facebook.com/v4.0/" + LeadgenId + "/?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
+                    apiurl = GraphUrl + "v4.0/" + LeadgenId + "/?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
                     var httpWebRequest = (HttpWebRequest)WebRequest.Create(apiurl);
 
 
@@ -615,7 +616,7 @@ public class fbClass
         try
         {
             DataTable dt = FunctionClassObj.GetData("SELECT * FROM OMNI_SETUP WHERE FB_PAGE_ID='" + EscapeSql(Page_ID) + "'");
-            apiurl = "https://graph.facebook.com/v4.0/" + LeadgenId + "/?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
+            apiurl = GraphUrl + "v4.0/" + LeadgenId + "/?access_token=" + dt.Rows[0]["Fb_Page_Access_Token"].ToString() + "";
             var httpWebRequest = (HttpWebRequest)WebRequest.Create(apiurl);
 
 

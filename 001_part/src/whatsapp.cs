@@ -8,6 +8,7 @@ using Chilkat;
 
 public class whatsapp
 {
+    static string ValueFirstUrl = System.Configuration.ConfigurationManager.AppSettings["ValueFirstUrl"] ?? "https://api.myvaluefirst.com/psms/servlet/";
     public whatsapp()
     {
 
@@ -26,7 +27,7 @@ public class whatsapp
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
 
-            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create("https://api.myvaluefirst.com/psms/servlet/psms.JsonEservice"));
+            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(ValueFirstUrl + "psms.JsonEservice"));
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";
@@ -80,7 +81,7 @@ public class whatsapp
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
 
-            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create("https://api.myvaluefirst.com/psms/servlet/psms.JsonEservice"));
+            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(ValueFirstUrl + "psms.JsonEservice"));
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";
@@ -119,7 +120,7 @@ public class whatsapp
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
 
-            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create("https://api.myvaluefirst.com/psms/servlet/psms.JsonEservice"));
+            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(ValueFirstUrl + "psms.JsonEservice"));
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";
@@ -212,7 +213,7 @@ public class whatsapp
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
 
-            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create("https://api.myvaluefirst.com/psms/servlet/psms.JsonEservice"));
+            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(ValueFirstUrl + "psms.JsonEservice"));
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";
@@ -256,7 +257,7 @@ public class whatsapp
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Ssl3;
 
-            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create("https://api.myvaluefirst.com/psms/servlet/psms.Eservice2"));
+            HttpWebRequest request = (HttpWebRequest)(WebRequest.Create(ValueFirstUrl + "psms.Eservice2"));
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";

@@ -14,6 +14,7 @@ public class Test : System.Web.UI.Page
     protected HtmlForm form1;
 
     FunciotnClass fobj = new FunciotnClass();
+    static string TinyUrlApi = System.Configuration.ConfigurationManager.AppSettings["TinyUrlApi"] ?? "https://tinyurl.com/";
 
     protected  DefaultProfile Profile
     {
@@ -61,7 +62,7 @@ public class Test : System.Web.UI.Page
             {
                Url = "https://" + Url;
             }
-            WebRequest request = WebRequest.Create("https://tinyurl.com/api-create.php?url=" + Uri.EscapeDataString(Url));
+            WebRequest request = WebRequest.Create(TinyUrlApi + "api-create.php?url=" + Uri.EscapeDataString(Url));
             WebResponse response = request.GetResponse();
             string tinyUrl;
             using (var sr = new StreamReader(response.GetResponseStream()))

@@ -99,9 +99,10 @@ static class Program
         if (parts[0] == "psms")
         {
             if (!path.EndsWith("psms.JsonEservice")) return "<MESSAGEACK><GUID GUID=\"" + n + "\"/></MESSAGEACK>";
-            var sms = JsonNode.Parse(body)["SMS"][0];
+            // The site writes this JSON by hand (text is not escaped), so the fields are read leniently.
+            string Field(string name) => System.Text.RegularExpressions.Regex.Match(body, "\"@" + name + "\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
             return new JsonObject { ["MESSAGEACK"] = new JsonObject { ["GUID"] = new JsonObject { ["GUID"] = "guid" + n, ["SUBMITDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                ["ID"] = sms["@ID"].GetValue<string>(), ["SEQ"] = sms["ADDRESS"][0]["@SEQ"].GetValue<string>() } } }.ToJsonString();
+                ["ID"] = Field("ID"), ["SEQ"] = Field("SEQ") } } }.ToJsonString();
         }
         if (parts[0] == "twitter")
         {
