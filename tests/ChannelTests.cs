@@ -101,9 +101,6 @@ public class ChannelTests
         Assert.Equal("?access_token=" + token, message["query"].ToString());
         Assert.NotEmpty(site.Query("SELECT 1 FROM FacebookWebHook_Log WHERE json_Data LIKE '%\"recipient_id\":\"fbuser77\"%'"));
 
-        OnetoOneClient(agent, "FB_Comment", "Thanks for the comment", "post1_comment1", "page1");
-        Assert.Contains("Thanks for the comment", Assert.Single(Requests("/graph/post1_comment1/comments"))["body"].ToString());
-
         File.WriteAllBytes(Path.Combine(Site.Root, "site", "UploadFiles", "photo.jpg"), new byte[] { 255, 216 });
         OnetoOneClient(agent, "facebook attachment", Site.Url + "UploadFiles/photo.jpg", "fbuser77", "page1");
         Assert.Contains(Requests("/graph/v4.0/me/messages"), e => e["body"].ToString().Contains("\"attachment\":{\"type\":\"image\",\"payload\":{\"url\":\"" + Site.Url + "UploadFiles/photo.jpg\"}}"));

@@ -500,13 +500,14 @@ public class fbClass
             System.IO.MemoryStream memStrm = new System.IO.MemoryStream();
             httpWResp.GetResponseStream().CopyTo(memStrm);
 
-            string uploadRoot = Path.GetFullPath(HttpContext.Current.Server.MapPath("\\UploadFiles\\")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string uploadRoot = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/UploadFiles/")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string targetPath = Path.GetFullPath(Path.Combine(uploadRoot, senderid, file.Name));
             if (!targetPath.StartsWith(uploadRoot, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UnauthorizedAccessException("Target path is outside the upload folder.");
             }
 
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
             File.WriteAllBytes(targetPath, memStrm.ToArray());
 
 
