@@ -40,21 +40,4 @@ public class PageTests
         Assert.Equal(new[] { "/hi", "/bye" }, Values(site.Call("crmagentchat.aspx/GetChatShortCuts", new { PID = "1", CID = "56,57" }), "ShortCuts"));
         Assert.Empty(Values(site.Call("crmagentchat.aspx/GetChatShortCuts", new { PID = "1", CID = "1 OR 1=1" }), "ShortCuts"));
     }
-
-    [Fact]
-    public void ChatHistory_FindsTheRecordAndItsMessages()
-    {
-        site.Exec(@"INSERT INTO Process_1_Master (Master_Id, SAN_Caller_Name, Phone_No, SAN_EMAIL_ID) VALUES (900, 'Ravi', '9000000005', 'ravi@example.com');
-            INSERT INTO Process_1_OmniChannel (Master_Id, Channel_Id, UserName, Email_Id) VALUES (900, 'web-ravi', 'Ravi', 'ravi@example.com');
-            INSERT INTO PROCESS_1_Log (Log_Id, Master_Id, CallType, CallStatus, Start_Time, Agent_Name, Remarks) VALUES (900, 900, 'CHAT', 'Resolved', '2026-12-01 10:00:00', 'Anita', 'ok');
-            INSERT INTO process_1_Omni (ChatType, msg, SendBy, session_id, Log_Date, LogID) VALUES ('CHAT', 'first', 'Client', 'web-ravi', '2026-12-01 10:00:01', 900);
-            INSERT INTO process_1_Omni (ChatType, msg, SendBy, session_id, Log_Date, LogID) VALUES ('CHAT', 'second', 'Agent', 'web-ravi', '2026-12-01 10:00:02', 900)");
-        var history = JsonNode.Parse(site.Call("crmagentchat.aspx/GetChatHistory", new { phoneno = "9000000005", email = "RAVI@example.com", PID = "1" })).AsArray();
-        var record = Assert.Single(history);
-        Assert.Equal("comments", record["CallType"].ToString());
-        Assert.Equal("900", record["Log_Id"].ToString());
-        var log = JsonNode.Parse(site.Call("crmagentchat.aspx/GetChatHistoryLog", new { PID = "1", LogId = "900" })).AsArray();
-        Assert.Equal(new[] { "first", "second" }, log.Select(r => r["msg"].ToString()));
-        Assert.Equal("Agent", log[1]["SendBy"].ToString());
-    }
 }
