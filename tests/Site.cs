@@ -68,7 +68,7 @@ public class Site : IDisposable
     public void Exec(string sql) => Query(sql);
 
     public List<JsonNode> ServiceLog() =>
-        File.Exists(Path.Combine(Data, "services.log")) ? File.ReadAllLines(Path.Combine(Data, "services.log")).Select(l => JsonNode.Parse(l)).ToList() : new List<JsonNode>();
+        File.Exists(Path.Combine(Data, "services.log")) ? File.ReadAllLines(Path.Combine(Data, "services.log")).Where(l => l.EndsWith("}")).Select(l => JsonNode.Parse(l)).ToList() : new List<JsonNode>();
 
     // Waits for a condition that the site reaches on another thread or process.
     public static void Eventually(Func<bool> condition, string what)
