@@ -16,11 +16,14 @@ public class PageTests
         Assert.Equal("No chat pending", site.Get("autoassignchat.aspx"));
         site.Exec(@"INSERT INTO Chat_Mapping_Master (AgentSessionid, Agent_Connectionid, Agent_name, CreateDate) VALUES ('agentA', 'conn-agentA', 'Anita', datetime('now'));
             INSERT INTO Client_chat_Login (Emailid, Name, Connection_id, Sessionid, StartDate, Phone, URL, Notes, CID, ChatType)
-            VALUES ('u@facebook.com', 'U', '', 'fb-user-1', datetime('now'), '', 'facebook.com', 'hello there', 56, 'facebook')");
+            VALUES ('u@facebook.com', 'U', '', 'fb-user-1', datetime('now'), '', 'facebook.com', 'hello there', 56, 'facebook');
+            INSERT INTO Client_chat_Login (Emailid, Name, Connection_id, Sessionid, StartDate, URL, Notes, CID, ChatType)
+            VALUES ('gone@example.com', 'Gone', 'closed-connection', 'web-gone-1', datetime('now'), 'shop.example.com', 'left', 56, 'CHAT')");
         Assert.Equal("success", site.Get("autoassignchat.aspx"));
         Assert.Equal("agentA", Assert.Single(site.Query("SELECT AgentSessionid FROM Chat_Mapping_Master WHERE Sessionid = 'fb-user-1'"))["AgentSessionid"]);
         Assert.Single(site.Query("SELECT 1 FROM process_1_Omni WHERE session_id = 'fb-user-1' AND msg = 'hello there' AND SendBy = 'Client'"));
         Assert.True(File.Exists(Path.Combine(Site.Root, "site", "chat", "fb-user-1_agentA.xml")));
+        Assert.Single(site.Query("SELECT 1 FROM Client_chat_Login_log WHERE Sessionid = 'web-gone-1'"));
     }
 
     [Fact]
