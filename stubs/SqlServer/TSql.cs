@@ -74,17 +74,6 @@ class TSqlEngine
         }
     }
 
-    public List<SqlResult> RunProcedure(string name, List<(string, object)> args)
-    {
-        lock (db)
-        {
-            var results = new List<SqlResult>();
-            Call(ProcName(name), args.Where(a => a.Item1 == "").Select(a => a.Item2).ToList(),
-                args.Where(a => a.Item1 != "").ToDictionary(a => a.Item1, a => a.Item2, StringComparer.OrdinalIgnoreCase), results);
-            return results;
-        }
-    }
-
     void RunBatch(string sql, Scope scope)
     {
         var tokens = Lex(sql);
@@ -164,7 +153,7 @@ class TSqlEngine
     {
         while (pos < t.Count && t[pos].Is(";")) pos++;
         if (pos >= t.Count) return null;
-        if (t[pos].Is("BEGIN") && !(pos + 1 < t.Count && (t[pos + 1].Is("TRAN") || t[pos + 1].Is("TRANSACTION"))))
+        if (t[pos].Is("BEGIN"))
         {
             pos++;
             var block = new Block();
@@ -474,13 +463,8 @@ class TSqlEngine
             if (tok.Kind == 'q') text = "'" + tok.Text.Replace("'", "''") + "'";
             else if (tok.Kind == 'v')
             {
-                if (tok.Is("@@IDENTITY")) text = "last_insert_rowid()";
-                else if (tok.Is("@@ROWCOUNT")) text = "changes()";
-                else
-                {
-                    if (!scope.Vars.TryGetValue(tok.Text, out var value)) throw new Exception("Must declare the scalar variable \"" + tok.Text + "\".");
-                    parameters[tok.Text] = value;
-                }
+                if (!scope.Vars.TryGetValue(tok.Text, out var value)) throw new Exception("Must declare the scalar variable \"" + tok.Text + "\".");
+                parameters[tok.Text] = value;
             }
             else if (tok.Is("dbo") && next(".")) { i++; continue; }
             else if ((tok.Is("GETDATE") || tok.Is("SCOPE_IDENTITY")) && next("("))
@@ -489,7 +473,6 @@ class TSqlEngine
                 text = tok.Is("GETDATE") ? "(datetime('now','localtime'))" : "last_insert_rowid()";
             }
             else if (tok.Is("ISNULL")) text = "IFNULL";
-            else if (tok.Is("LEN")) text = "LENGTH";
             else if (tok.Is("INFORMATION_SCHEMA") && i + 2 < t.Count && t[i + 2].Is("COLUMNS"))
             {
                 i += 2;

@@ -181,7 +181,7 @@ class TdsSession
             values.Add((name, ReadValue(r)));
         }
         if (proc != "#10" && !proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-            return Execute(null, null, true, proc, values);
+            throw new NotSupportedException("RPC " + proc);
         var vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var (name, value) in values.Skip(2)) vars[name] = value;
         return Execute((string)values[0].Item2, vars, true);
@@ -230,13 +230,13 @@ class TdsSession
         }
     }
 
-    byte[] Execute(string sql, Dictionary<string, object> vars, bool rpc, string proc = null, List<(string, object)> procArgs = null)
+    byte[] Execute(string sql, Dictionary<string, object> vars, bool rpc)
     {
         var w = new BinaryWriter(new MemoryStream());
         byte doneToken = rpc ? (byte)0xFF : (byte)0xFD;
         try
         {
-            var results = proc != null ? engine.RunProcedure(proc, procArgs) : engine.Run(sql, vars ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
+            var results = engine.Run(sql, vars ?? new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase));
             foreach (var result in results)
             {
                 if (result.Columns != null) WriteResultSet(w, result);
