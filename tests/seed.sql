@@ -5,7 +5,7 @@ INSERT INTO OMNI_Setup (CID, Pid, FB_Page_Id, Fb_Page_Access_Token, Fb_User_Id, 
     Twitter_Access_Token, Twitter_Access_Token_Secret, WhatsAppNo, WhatsApp_User_Id, WhatsApp_Pwd, Email_Id, Agent_Not_Available)
 VALUES (56, 1, 'page1', 'token1', 'fbuser1', GETDATE(), 'tw1', 'ckey', 'csecret', 'atoken', 'asecret', '919000000002', 'wauser', 'wapwd', 'supervisor@example.com', 7)
 INSERT INTO Email_Accounts (Process_Id, Email_Id, SMTP_Server, SMTP_Port, SMTP_isSSL, User_Name, Password, Status, isDefault)
-VALUES (1, 'desk@example.com', '127.0.0.1', 2525, 0, '', '', 1, 1)
+VALUES (1, 'desk@example.com', '127.0.0.1', 2525, 0, 'desk', 'pw', 1, 1)
 INSERT INTO Email_Template (Email_Template_Id, Email_Subject, Email_Content) VALUES (7, 'Missed chat from ##Name##', '&lt;b&gt;##Notes##&lt;/b&gt; (##Emailid##)')
 INSERT INTO Process_Log (PID, Field_Name, Allow_Null) VALUES (1, 'Remarks', 1)
 INSERT INTO CallStatus (PID, Call_Status) VALUES (1, 'Resolved')

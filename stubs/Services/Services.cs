@@ -134,7 +134,19 @@ static class Program
                 if (command == "EHLO") { writer.WriteLine("250-localhost"); writer.WriteLine("250 AUTH PLAIN LOGIN"); }
                 else if (command == "MAIL") { from = line.Substring(10).Trim(); writer.WriteLine("250 OK"); }
                 else if (command == "RCPT") { to.Add(line.Substring(8).Trim()); writer.WriteLine("250 OK"); }
-                else if (command == "AUTH") writer.WriteLine("235 Authentication successful");
+                else if (command == "AUTH")
+                {
+                    // AUTH LOGIN asks for the user name and the password, each Base64 on its own line; AUTH PLAIN carries them
+                    string[] parts = line.Split(' ');
+                    if (parts.Length > 1 && parts[1].ToUpperInvariant() == "LOGIN")
+                    {
+                        if (parts.Length < 3) { writer.WriteLine("334 VXNlcm5hbWU6"); reader.ReadLine(); }
+                        writer.WriteLine("334 UGFzc3dvcmQ6");
+                        reader.ReadLine();
+                    }
+                    else if (parts.Length < 3) { writer.WriteLine("334 "); reader.ReadLine(); }
+                    writer.WriteLine("235 Authentication successful");
+                }
                 else if (command == "DATA")
                 {
                     writer.WriteLine("354 End data with <CR><LF>.<CR><LF>");
