@@ -50,11 +50,14 @@ public class ChannelTests
     }
 
     [Fact]
-    public void WhatsAppWebhook_RefusesASenderThatIsNotAPlainName()
+    public void WhatsAppWebhook_RefusesASenderOrAPageTypeThatIsNotAPlainFile()
     {
         PostWhatsApp(new() { ["from"] = "../evil", ["to"] = "919000000002", ["media_type"] = "image", ["content_type"] = "image/png", ["media_data"] = "AAAA" });
         Assert.NotEmpty(site.Query("SELECT 1 FROM FacebookWebHook_Log WHERE Headers = 'Invalid sender.'"));
         Assert.False(Directory.Exists(Path.Combine(Site.Root, "site", "evil")));
+        PostWhatsApp(new() { ["from"] = "919822222222", ["to"] = "919000000002", ["media_type"] = "document", ["content_type"] = "application/aspx", ["media_data"] = "AAAA" });
+        Assert.NotEmpty(site.Query("SELECT 1 FROM FacebookWebHook_Log WHERE Headers = 'Invalid content type.'"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(Site.Root, "site", "UploadFiles", "919822222222")));
     }
 
     [Fact]
