@@ -26,7 +26,7 @@ public class DispositionTests
 
     string Save(string session, string breakType) => site.Call("crmagentchat.aspx/SaveDataOnDB", new { PhoneNo = "900000" + session[^1], EmailID = session + "@example.com",
         AgentName = "Anita", Disposition = "Resolved", PID = "1", ClientId = session, StartTime = "2026-12-01 09:00:00", AgenteSessionID = "agent-" + session,
-        BreakType = breakType, ClientName = "Meera", CID = "56", Remarks = "done", IsRemarks = "True" });
+        BreakType = breakType, ClientName = "Meera", CID = "56", Remarks = "done & paid", IsRemarks = "True" });
 
     List<JsonNode> SaveUrlCalls(string session) => site.ServiceLog().Where(e => e["path"]?.ToString().StartsWith("/crm/") == true && e["query"].ToString().Contains(session)).ToList();
 
@@ -46,11 +46,12 @@ public class DispositionTests
 
         Assert.Equal("waiting since morning", (string)JObject.Parse((string)agent.WaitFor("OmniMessage")[0][0])["Message"]);
         Assert.Equal("agent-web-d1", site.Query("SELECT AgentSessionid FROM Chat_Mapping_Master WHERE Sessionid = 'fb-wait-web-d1'")[0]["AgentSessionid"]);
-        Assert.Equal("?key=7&CallFrom=Omni&PhoneNo=9000001&EmailId=web-d1@example.com&PID=1&LogId=" + logId + "&Disposition=Resolved&ClientName=Meera&CID=56&Remarks=done",
+        Assert.Equal("?key=7&CallFrom=Omni&PhoneNo=9000001&EmailId=web-d1%40example.com&PID=1&LogId=" + logId + "&Disposition=Resolved&ClientName=Meera&CID=56&Remarks=done+%26+paid",
             Assert.Single(SaveUrlCalls("web-d1"))["query"].ToString());
 
         var history = JsonNode.Parse(site.Call("crmagentchat.aspx/GetChatHistory", new { phoneno = "9000001", email = "WEB-D1@example.com", PID = "1" })).AsArray();
         Assert.Equal(logId, Assert.Single(history)["Log_Id"].ToString());
+        Assert.Empty(JsonNode.Parse(site.Call("crmagentchat.aspx/GetChatHistory", new { phoneno = "9999999", email = "web-d1@example.com", PID = "1" })).AsArray());
         var log = JsonNode.Parse(site.Call("crmagentchat.aspx/GetChatHistoryLog", new { PID = "1", LogId = logId })).AsArray();
         Assert.Equal(new[] { "help", "sure" }, log.Select(r => r["msg"].ToString()));
     }

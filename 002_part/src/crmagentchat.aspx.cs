@@ -81,7 +81,7 @@ public partial class ClientChat : System.Web.UI.Page
         String CallThird = FunctionClassObj.ExecuteScalarString("SELECT Save_Url FROM Process WHERE pid=" + SqlNumber(PID));
         if (CallThird != "")
         {
-            string SaveComment = "CallFrom=Omni" + "&PhoneNo=" + PhoneNo + "&EmailId=" + EmailID + "&PID=" + PID + "&LogId=" + PK_ID + "&Disposition=" + Disposition + "&ClientName=" + ClientName + "&CID=" + CID + "&Remarks=" + Remarks;
+            string SaveComment = "CallFrom=Omni" + "&PhoneNo=" + HttpUtility.UrlEncode(PhoneNo) + "&EmailId=" + HttpUtility.UrlEncode(EmailID) + "&PID=" + HttpUtility.UrlEncode(PID) + "&LogId=" + PK_ID + "&Disposition=" + HttpUtility.UrlEncode(Disposition) + "&ClientName=" + HttpUtility.UrlEncode(ClientName) + "&CID=" + HttpUtility.UrlEncode(CID) + "&Remarks=" + HttpUtility.UrlEncode(Remarks);
             if (!CallThird.Contains("?"))
             {
                 CallThird = CallThird + "?" + SaveComment;
@@ -133,7 +133,7 @@ public partial class ClientChat : System.Web.UI.Page
     public static string GetChatHistory(string phoneno, string email, string PID)
     {
         FunciotnClass FunctionClassObj = new FunciotnClass();
-        string Wherecla = " AND PO.Email_Id = '" + SqlText(email) + "' OR SAN_EMAIL_ID='" + SqlText(email) + "'";
+        string Wherecla = " AND (PO.Email_Id = '" + SqlText(email) + "' OR SAN_EMAIL_ID='" + SqlText(email) + "')";
         if (phoneno != "")
         {
             Wherecla = Wherecla + " AND PM.Phone_No = '" + SqlText(phoneno) + "'";
@@ -193,7 +193,7 @@ public partial class ClientChat : System.Web.UI.Page
     {
         if (string.IsNullOrEmpty(value))
         {
-            return value;
+            return "NULL";
         }
         return string.Join(",", value.Split(',').Select(SqlNumber));
     }
