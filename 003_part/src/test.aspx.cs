@@ -117,7 +117,8 @@ public class Test : System.Web.UI.Page
             var myRequest = (HttpWebRequest)WebRequest.Create(APIString);
             var response = (HttpWebResponse)myRequest.GetResponse();
             MemoryStream stream1 = new MemoryStream();
-            response.GetResponseStream().CopyTo(stream1);
+            using (response)
+                response.GetResponseStream().CopyTo(stream1);
             System.IO.File.WriteAllBytes(targetPath, stream1.ToArray());
             status = "";
         }
