@@ -72,9 +72,12 @@ public class ChannelTests
     [Fact]
     public void OnetoOneClient_RepliesOnWhatsApp()
     {
+        using var visitor = new HubClient(new() { ["SessionId"] = "web-ch", ["Emailid"] = "ch@example.com" });
+        OnetoOneClient(visitor, "whatsapp", "Not an agent", "919833333333", "919000000002");
+        Assert.Empty(site.Query("SELECT 1 FROM process_1_Omni WHERE msg = 'Not an agent'"));
         using var agent = new HubClient(new() { ["AgentsessionId"] = "agent-ch", ["Agent"] = "Anita" });
-        OnetoOneClient(agent, "whatsapp", "Your order shipped", "919833333333", "919000000002");
-        var id = site.Query("SELECT Id FROM process_1_Omni WHERE session_id = '919833333333' AND msg = 'Your order shipped'")[0]["Id"].ToString();
+        OnetoOneClient(agent, "whatsapp", "Your order shipped \"today\"", "919833333333", "919000000002");
+        var id = site.Query("SELECT Id FROM process_1_Omni WHERE session_id = '919833333333' AND msg LIKE 'Your order shipped%'")[0]["Id"].ToString();
         Site.Eventually(() => Requests("psms.JsonEservice").Any(e => e["body"].ToString().Contains("Your order shipped")), "the reply");
         var reply = Requests("psms.JsonEservice").Single(e => e["body"].ToString().Contains("Your order shipped"))["body"].ToString();
         Assert.Contains("\"@ID\": \"" + id + "\"", reply);
@@ -89,6 +92,9 @@ public class ChannelTests
         var attachment = Requests("psms.JsonEservice").Single(e => e["body"].ToString().Contains("\"@CAPTION\":\"invoice\""))["body"].ToString();
         Assert.Contains("\"@TEXT\": \"JVBERg==\",\"@TYPE\":\"document\"", attachment);
         Assert.Contains("\"@CONTENTTYPE\":\"application/pdf\"", attachment);
+        File.WriteAllBytes(Path.Combine(Site.Root, "site", "UploadFiles", "agent", "Notes.DOCX"), new byte[] { 80, 75 });
+        OnetoOneClient(agent, "whatsapp attachment", Site.Url + "UploadFiles/agent/Notes.DOCX", "919833333333", "919000000002");
+        Assert.Contains(Requests("psms.JsonEservice"), e => e["body"].ToString().Contains("\"@TYPE\":\"document\",\"@CAPTION\":\"\",\"@CONTENTTYPE\":\"application/vnd.openxmlformats-officedocument.wordprocessingml.document\""));
     }
 
     [Fact]
@@ -98,7 +104,7 @@ public class ChannelTests
         using var agent = new HubClient(new() { ["AgentsessionId"] = "agent-ch", ["Agent"] = "Anita" });
         OnetoOneClient(agent, "facebook", "Hi from the page", "fbuser77", "page1");
         var token = site.Query("SELECT Fb_Page_Access_Token FROM OMNI_Setup WHERE CID = 56")[0]["Fb_Page_Access_Token"].ToString();
-        Assert.StartsWith("page_token_", token);
+        Assert.Matches("^page_token_[0-9]+_page1$", token);
         Assert.Single(Requests("/graph/v4.0/fbuser1/accounts"));
         var message = Requests("/graph/v4.0/me/messages").Single(e => e["body"].ToString().Contains("Hi from the page"));
         Assert.Equal("?access_token=" + token, message["query"].ToString());
@@ -107,6 +113,9 @@ public class ChannelTests
         File.WriteAllBytes(Path.Combine(Site.Root, "site", "UploadFiles", "photo.jpg"), new byte[] { 255, 216 });
         OnetoOneClient(agent, "facebook attachment", Site.Url + "UploadFiles/photo.jpg", "fbuser77", "page1");
         Assert.Contains(Requests("/graph/v4.0/me/messages"), e => e["body"].ToString().Contains("\"attachment\":{\"type\":\"image\",\"payload\":{\"url\":\"" + Site.Url + "UploadFiles/photo.jpg\"}}"));
+        File.WriteAllBytes(Path.Combine(Site.Root, "site", "UploadFiles", "Banner.PNG"), new byte[] { 137, 80 });
+        OnetoOneClient(agent, "facebook attachment", Site.Url + "UploadFiles/Banner.PNG", "fbuser77", "page1");
+        Assert.Contains(Requests("/graph/v4.0/me/messages"), e => e["body"].ToString().Contains("\"type\":\"image\",\"payload\":{\"url\":\"" + Site.Url + "UploadFiles/Banner.PNG\""));
 
         agent.Invoke("SendTypingNotiFicationToClient", "page1", "fbuser77", "Anita", "facebook");
         Assert.Contains(Requests("/graph/v4.0/me/messages"), e => e["body"].ToString() == "{\"recipient\":{\"id\":\"fbuser77\"},\"sender_action\":\"typing_on\"}");

@@ -80,6 +80,7 @@ public class FacebookTests
         var lead = site.Query("SELECT * FROM FaceBook_LEAD WHERE Id = 'lead1'")[0];
         Assert.Equal("Kiran Das", lead["full_name"]);
         Assert.Equal("Pune,Mumbai", lead["city"]);
+        Assert.Equal("9000000011", lead["work phone"]);
         Assert.Equal(56L, lead["CID"]);
     }
 

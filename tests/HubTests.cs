@@ -107,7 +107,8 @@ public class HubTests
         Assert.Equal(new[] { "I need help", "Hi there" }, messages.Select(m => (string)m["Message"]));
         Assert.Equal("Meera", (string)messages[0]["ClientName"]);
         Assert.Equal("Support", (string)messages[0]["CampaignName"]);
-        Assert.Equal("Hi there", (string)visitor.WaitFor("OmniBroadcast")[0][1]);
+        Assert.Equal("Hi there", (string)agent.WaitFor("OmniBroadcast")[0][1]);
+        Assert.Empty(visitor.Calls("OmniBroadcast"));
         var row = Assert.Single(Messages("web-a1"));
         Assert.Equal("Client", row["SendBy"]);
         Assert.Equal("10.0.0.9", row["ip"]);

@@ -90,7 +90,7 @@ public class ChatHub : Hub
                     Clients.Client(dt.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCLASS));
 
                 }
-                Clients.All.OmniBroadcast(dt.Rows[0]["Agent_Connectionid"].ToString(), Message, Chat_Type, sessionid, Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dt.Rows[0]["AgentSessionid"].ToString(), dt.Rows[0]["PID"].ToString(), "Client");
+                Clients.Group("Agents").OmniBroadcast(dt.Rows[0]["Agent_Connectionid"].ToString(), Message, Chat_Type, sessionid, Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dt.Rows[0]["AgentSessionid"].ToString(), dt.Rows[0]["PID"].ToString(), "Client");
                 GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), dtchat.Rows[0]["notes"].ToString(), "Client", sessionid, dt.Rows[0]["AgentSessionid"].ToString(), Chat_Type);
                 if (Message.Trim() != "ClientRequest")
                 {
@@ -144,7 +144,7 @@ public class ChatHub : Hub
                 OCLASS.CampaignName = "";
                 OCLASS.ProfileImage = "";
                 Clients.Client(AgentConnectionid).OmniMessage(JsonConvert.SerializeObject(OCLASS));
-                Clients.All.OmniBroadcast(AgentConnectionid, Message, Chat_Type, sessionid, Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), AgentSessionid, PID, "Client");
+                Clients.Group("Agents").OmniBroadcast(AgentConnectionid, Message, Chat_Type, sessionid, Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), AgentSessionid, PID, "Client");
                 GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), Message, "Client", sessionid, AgentSessionid, Chat_Type);
                 fnobj.ExecuteCommand(" insert into process_" + fnobj.StringToInt(PID) + "_Omni (ChatType, msg, SendBy,session_id,ip) values ('" + SqlSafe(Chat_Type) + "',N'" + Message.Replace("'", "") + "','Client','" + SqlSafe(sessionid) + "','" + SqlSafe(ip) + "')");
             }
@@ -172,6 +172,8 @@ public class ChatHub : Hub
     public void OnetoOneClient(string jsonObj)
     {
 
+        if (Context.QueryString["AgentsessionId"] == null)
+            return;
         DataTable dt = new DataTable();
         OneToOneClientCLass res = JsonConvert.DeserializeObject<OneToOneClientCLass>(jsonObj);
         string Recordid = fnobj.ExecuteScalarString(" insert into process_" + fnobj.StringToInt(res.PID) + "_Omni (ChatType, msg, SendBy,session_id,ip) values ('" + SqlSafe(res.ChatType) + "',N'" + res.Message.Replace("'", "") + "','Agent','" + SqlSafe(res.sessionid) + "','" + SqlSafe(res.ip) + "') SELECT SCOPE_IDENTITY()");
@@ -205,7 +207,7 @@ public class ChatHub : Hub
             }
         }
         GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), res.Message, "Agent", res.sessionid, res.AgentSessionid, res.ChatType);
-        Clients.All.OmniBroadcast(res.AgentConnectionid, res.Message, res.ChatType, res.sessionid, res.Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), res.AgentSessionid, res.PID, "Agent");
+        Clients.Group("Agents").OmniBroadcast(res.AgentConnectionid, res.Message, res.ChatType, res.sessionid, res.Connectionid, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), res.AgentSessionid, res.PID, "Agent");
     }
     [HubMethodName("OnetoOneAdmin")]
     public void OnetoOneAdmin(string Message, string Connectionid, string sessionid, string AgentSessionid, string Chat_Type, string Request_from, string AgentConnectionid, string PID, string ip)
@@ -246,8 +248,8 @@ public class ChatHub : Hub
     }
     public string GetAgentName()
     {
-        if (HttpContext.Current.Request.QueryString["Agent_Name"] != null)
-            return HttpContext.Current.Request.QueryString["Agent_Name"];
+        if (Context.QueryString["Agent_Name"] != null)
+            return Context.QueryString["Agent_Name"];
         else
             return "";
     }
@@ -305,18 +307,19 @@ public class ChatHub : Hub
                 if (!sessions.TryGetValue(sessionId, out val))
                 {
                     val = sessions[sessionId] = new HashSet<string>();
-                    val.Add(connectionId);
                 }
+                val.Add(connectionId);
             }
             else
             {
                 if (Context.QueryString["AgentsessionId"] != null)
                 {
+                    Groups.Add(connectionId, "Agents");
                     if (!sessions.TryGetValue(Context.QueryString["AgentsessionId"], out val))
                     {
                         val = sessions[Context.QueryString["AgentsessionId"]] = new HashSet<string>();
-                        val.Add(connectionId);
                     }
+                    val.Add(connectionId);
                 }
             }
         }
@@ -380,7 +383,7 @@ public class ChatHub : Hub
 
             hub.Clients.Client(dtaitask.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
             GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtaitask.Rows[0]["AgentSessionid"].ToString(), "fb");
-            hub.Clients.All.OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, "FB", sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
+            hub.Clients.Group("Agents").OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, "FB", sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
             fnc.ExecuteCommand(" insert into process_" + dtaitask.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('FB',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
 
         }
@@ -474,7 +477,7 @@ public class ChatHub : Hub
             OCL.ProfileImage = profileUrl;
             hub.Clients.Client(dtaitask.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
             GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtaitask.Rows[0]["AgentSessionid"].ToString(), from);
-            hub.Clients.All.OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, from, sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
+            hub.Clients.Group("Agents").OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, from, sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
             fnc.ExecuteCommand(" insert into process_" + dtaitask.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('" + SqlSafe(from) + "',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
         }   
         else
@@ -599,6 +602,7 @@ public class ChatHub : Hub
             fnc.ExecuteCommand(" insert into Client_chat_Login_log ([id], [Emailid], [Name], [Connection_id], [Sessionid], [StartDate], [EndDate], [Phone], [URL], [Notes], [CID], [ChatType]) select [id], [Emailid], [Name], [Connection_id], [Sessionid], [StartDate], [EndDate], [Phone], [URL], [Notes], [CID], [ChatType] from Client_chat_Login where Sessionid='" + SqlSafe(sessionid) + "'  delete from Client_chat_Login where Sessionid='" + SqlSafe(sessionid) + "' ");
         }
     }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static void GetXmlFile(string date, string message, string sendby, string sessionid, string agentsessionid, string Chat_Type)
     {
         string chatFolder = System.IO.Path.GetFullPath(HttpContext.Current.Server.MapPath(@"~/chat/"));

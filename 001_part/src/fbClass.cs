@@ -6,6 +6,7 @@ using System.Data;
 using System.Collections.Generic;
 using System.Web;
 using System.Threading.Tasks;
+using System.Linq;
 
 public class fbClass
 {
@@ -83,7 +84,7 @@ public class fbClass
         string strResponse = "";
         string postbody = "";
         string ext = "";
-        string attachment_type = "";
+        string attachment_type = "file";
         try
         {
             msg = msg.Replace("\\", "/");
@@ -94,7 +95,7 @@ public class fbClass
             if (ext == "")
             {
                 var file = new FileInfo(HttpContext.Current.Server.MapPath(myUri.AbsolutePath));
-                ext = file.Extension;
+                ext = file.Extension.ToLower();
 
                 if (ext == ".jpeg" || ext == ".png" || ext == ".gif" || ext == ".jpg" || ext == ".jpe")
                 {
@@ -401,7 +402,7 @@ public class fbClass
             {
                 strResponse = streamReader.ReadToEnd();
                 dynamic stuff = JsonConvert.DeserializeObject(strResponse);
-                FunctionClassObj.ExecuteCommand("UPDATE OMNI_Setup SET Fb_Page_Access_Token='"+ stuff.data[0].access_token + "',Last_Update=GETDATE() WHERE FB_PAGE_ID='"+ EscapeSql(dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
+                FunctionClassObj.ExecuteCommand("UPDATE OMNI_Setup SET Fb_Page_Access_Token='"+ ((Newtonsoft.Json.Linq.JArray)stuff.data).First(p => (string)p["id"] == dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString())["access_token"] + "',Last_Update=GETDATE() WHERE FB_PAGE_ID='"+ EscapeSql(dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
                 strResponse = "Page access token updated";
             }
         }
@@ -498,7 +499,8 @@ public class fbClass
             httpWResp = (HttpWebResponse)httpWReq.GetResponse();
 
             System.IO.MemoryStream memStrm = new System.IO.MemoryStream();
-            httpWResp.GetResponseStream().CopyTo(memStrm);
+            using (httpWResp)
+                httpWResp.GetResponseStream().CopyTo(memStrm);
 
             string uploadRoot = Path.GetFullPath(HttpContext.Current.Server.MapPath("~/UploadFiles/")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string targetPath = Path.GetFullPath(Path.Combine(uploadRoot, senderid, file.Name));
@@ -568,10 +570,10 @@ public class fbClass
                         string aa = "";
                         string bb = "INSERT INTO FaceBook_LEAD(PID,CID,CREATED_TIME,Id,PAGE_ID";
 
-                        aa = aa+ dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + fbLead.created_time + "','" + EscapeSql(fbLead.id) + "','"+ EscapeSql(Page_ID) + "'";
+                        aa = aa+ dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + fbLead.created_time.ToString("yyyy-MM-dd HH:mm:ss") + "','" + EscapeSql(fbLead.id) + "','"+ EscapeSql(Page_ID) + "'";
                         for (int cc = 0; fbLead.field_data.Count > cc; cc++)
                         {
-                            bb = bb + "," + fbLead.field_data[cc].name;
+                            bb = bb + ",[" + fbLead.field_data[cc].name.Replace("]", "]]") + "]";
                             FunctionClassObj.AddColumn("FaceBook_LEAD", fbLead.field_data[cc].name, "NVARCHAR(500)");
                             aa = aa + ",N'" + String.Join(",", fbLead.field_data[cc].values).Replace("'","") + "'";
                         }

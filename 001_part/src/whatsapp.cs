@@ -35,7 +35,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + msg + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(msg) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
 
                 postData = json;
@@ -89,7 +89,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + Tempalate + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Tempalate) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -128,7 +128,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + Tempalate + "\",\"@MSGTYPE\":\"3\",\"@MEDIADATA\":\"" + AttachementUrl + "\",\"@TYPE\":\"document~" + AttachmentName + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + UniqueId + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Tempalate) + "\",\"@MSGTYPE\":\"3\",\"@MEDIADATA\":\"" + AttachementUrl + "\",\"@TYPE\":\"document~" + AttachmentName + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + UniqueId + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -169,7 +169,7 @@ public class whatsapp
         if (AttachmentType == "")
         {
             FileInfo info = new FileInfo(System.Web.HttpContext.Current.Server.MapPath(uri.AbsolutePath));
-            AttachmentType = info.Extension;
+            AttachmentType = info.Extension.ToLower();
             if (AttachmentType == ".jpeg" || AttachmentType == ".png" || AttachmentType == ".gif" || AttachmentType == ".jpg" || AttachmentType == ".jpe")
             {
                 if (AttachmentType == ".png" || AttachmentType == ".gif")
@@ -207,6 +207,11 @@ public class whatsapp
                     AttachmentType = AttachmentType.Replace(".", "");
                 }
             }
+            else
+            {
+                AttachmentType_Main = "application";
+                AttachmentType = System.Web.MimeMapping.GetMimeMapping(info.Name).Split('/')[1];
+            }
         }
 
         try
@@ -221,7 +226,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + base64FileData + "\",\"@TYPE\":\"" + (AttachmentType_Main == "application" ? "document" : AttachmentType_Main) + "\",\"@CAPTION\":\"" + Message + "\",\"@CONTENTTYPE\":\"" + AttachmentType_Main + "/" + AttachmentType + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + base64FileData + "\",\"@TYPE\":\"" + (AttachmentType_Main == "application" ? "document" : AttachmentType_Main) + "\",\"@CAPTION\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Message) + "\",\"@CONTENTTYPE\":\"" + AttachmentType_Main + "/" + AttachmentType + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -261,12 +266,12 @@ public class whatsapp
 
             // ******************************************* POST Method *********************************************
             request.Method = "POST";
-            request.ContentType = "application/json";
+            request.ContentType = "application/x-www-form-urlencoded";
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
-                string xml = "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><!DOCTYPE MESSAGE SYSTEM \"http://127.0.0.1:8181/psms/dtd/messagev12.dtd\"><MESSAGE VER = \"1.2\" ><USER USERNAME = \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\" PASSWORD = \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\" /><SMS UDH = \"0\" CODING = \"1\" TEXT = \"" + Message + "\" MEDIADATA = \"" + AttachementUrl + "\" MSGTYPE = \"3\" TYPE = \"document\" PROPERTY = \"0\" ID = \"1\" EMAILTEXT = \"\" ATTACHMENT = \"\" ><ADDRESS FROM = \"" + FromNumber + "\" TO = \"" + ToNumber + "\" EMAIL = \"\" SEQ = \"1\" TAG = \"some client side random data\" /></SMS> </MESSAGE>";
+                string xml = "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><!DOCTYPE MESSAGE SYSTEM \"http://127.0.0.1:8181/psms/dtd/messagev12.dtd\"><MESSAGE VER = \"1.2\" ><USER USERNAME = \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\" PASSWORD = \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\" /><SMS UDH = \"0\" CODING = \"1\" TEXT = \"" + System.Security.SecurityElement.Escape(Message) + "\" MEDIADATA = \"" + System.Security.SecurityElement.Escape(AttachementUrl) + "\" MSGTYPE = \"3\" TYPE = \"document\" PROPERTY = \"0\" ID = \"1\" EMAILTEXT = \"\" ATTACHMENT = \"\" ><ADDRESS FROM = \"" + FromNumber + "\" TO = \"" + ToNumber + "\" EMAIL = \"\" SEQ = \"1\" TAG = \"some client side random data\" /></SMS> </MESSAGE>";
 
-                streamWriter.Write(System.Web.HttpUtility.UrlEncode(xml));
+                streamWriter.Write("data=" + System.Web.HttpUtility.UrlEncode(xml) + "&action=send");
                 streamWriter.Flush();
                 streamWriter.Close();
             }

@@ -90,7 +90,8 @@ static class Program
             if (request.QueryString["method"] == "delete")
                 return new JsonObject { ["success"] = true }.ToJsonString();
             if (path.EndsWith("/accounts"))
-                return new JsonObject { ["data"] = new JsonArray(new JsonObject { ["access_token"] = "page_token_" + n, ["id"] = parts[^2] }) }.ToJsonString();
+                return new JsonObject { ["data"] = new JsonArray((graphData[parts[^2]]?["pages"]?.AsArray().Select(p => p.ToString()) ?? new[] { parts[^2] })
+                    .Select(page => (JsonNode)new JsonObject { ["access_token"] = "page_token_" + n + "_" + page, ["id"] = page }).ToArray()) }.ToJsonString();
             string id = parts.Last(p => p != "" && p != "v4.0");
             if (graphData[id] == null)
                 throw new Exception("Unsupported get request. Object with ID '" + id + "' does not exist");
@@ -99,10 +100,9 @@ static class Program
         if (parts[0] == "psms")
         {
             if (!path.EndsWith("psms.JsonEservice")) return "<MESSAGEACK><GUID GUID=\"" + n + "\"/></MESSAGEACK>";
-            // The site writes this JSON by hand (text is not escaped), so the fields are read leniently.
-            string Field(string name) => System.Text.RegularExpressions.Regex.Match(body, "\"@" + name + "\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+            var sms = JsonNode.Parse(body)["SMS"][0];
             return new JsonObject { ["MESSAGEACK"] = new JsonObject { ["GUID"] = new JsonObject { ["GUID"] = "guid" + n, ["SUBMITDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                ["ID"] = Field("ID"), ["SEQ"] = Field("SEQ") } } }.ToJsonString();
+                ["ID"] = sms["@ID"].ToString(), ["SEQ"] = sms["ADDRESS"][0]["@SEQ"].ToString() } } }.ToJsonString();
         }
         if (parts[0] == "twitter")
         {
