@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 [HubName("Client")]
 public class ChatHub : Hub
 {
-    FunciotnClass fnobj = new FunciotnClass();
+    FunctionClass fnobj = new FunctionClass();
     fbClass FBOBJ = new fbClass();
     public class OneToOneClientCLass
     {
@@ -330,7 +330,7 @@ public class ChatHub : Hub
     public static void SendMsgToAgent(string msg, string from, string sender, string Page_ID, string CID)
     {
         DataTable dtaitask = new DataTable();
-        FunciotnClass fnc = new FunciotnClass();
+        FunctionClass fnc = new FunctionClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
         fbClass FBOBJ = new fbClass();
         OmniMessageClass OCL = new OmniMessageClass();
@@ -396,7 +396,7 @@ public class ChatHub : Hub
     public static void SendMsgToAgentOmni(string msg, string from, string sender, string Page_ID, string CID, string profileUrl, string Name)
     {
         DataTable dtaitask = new DataTable();
-        FunciotnClass fnc = new FunciotnClass();
+        FunctionClass fnc = new FunctionClass();
         fbClass FBOBJ = new fbClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
         OmniMessageClass OCL = new OmniMessageClass();
@@ -551,7 +551,7 @@ public class ChatHub : Hub
     public static void AutoAssignChat(string sessionid, string Request_from, string ChatType, string ConnectionId)
     {
         DataTable dt = new DataTable();
-        FunciotnClass fnc = new FunciotnClass();
+        FunctionClass fnc = new FunctionClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
 
         OmniMessageClass OCLASS = new OmniMessageClass();
@@ -650,7 +650,7 @@ public class ChatHub : Hub
     }
     public static void SentTypingNotificationToAgent(string msg, string from, string sender, string Page_ID, string CID, string profileUrl, string Name)
     {
-        FunciotnClass fnc = new FunciotnClass();
+        FunctionClass fnc = new FunctionClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
         DataTable dtaitask = fnc.GetData("select Agent_Connectionid,AgentSessionid from chat_mapping_master WHERE Sessionid='" + SqlSafe(sender) + "'");
         if (dtaitask.Rows.Count > 0)

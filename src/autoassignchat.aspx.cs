@@ -10,7 +10,7 @@ using System.Web.UI.WebControls.WebParts;
 public partial class autoassignchat : System.Web.UI.Page
 {
 
-   FunciotnClass FunctionClassObj = new FunciotnClass();
+   FunctionClass FunctionClassObj = new FunctionClass();
    
     protected void Page_Load(object sender, EventArgs e)
     {

@@ -33,7 +33,7 @@ public partial class ClientChat : System.Web.UI.Page
         }
     }
 
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     protected global::System.Web.UI.HtmlControls.HtmlHead Head1;
 
     protected global::System.Web.UI.WebControls.HiddenField IP;
@@ -59,7 +59,7 @@ public partial class ClientChat : System.Web.UI.Page
     [System.Web.Services.WebMethod]
     public static string SaveDataOnDB(string PhoneNo, string EmailID, string AgentName, string Disposition, string PID, string ClientId, string StartTime, string AgenteSessionID, string BreakType, string ClientName, string CID,string Remarks, string IsRemarks)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         int PK_ID = FunctionClassObj.ExecuteScalar("sp_INSERTRecordForOmin " + SqlNumber(PID) + ",'" + SqlText(PhoneNo) + "','" + SqlText(EmailID) + "','" + SqlText(AgentName) + "','" + SqlText(StartTime) + "','" + SqlText(ClientId) + "','" + SqlText(Disposition) + "','" + SqlText(AgenteSessionID) + "','" + SqlText(BreakType) + "','" + SqlText(ClientName) + "'," + SqlNumber(CID) + ",'" + SqlText(Remarks) + "','" + SqlText(IsRemarks) + "'");
         if (BreakType == "")
         {
@@ -99,21 +99,21 @@ public partial class ClientChat : System.Web.UI.Page
     [System.Web.Services.WebMethod]
     public static string GetDisposition(string PID)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         return JsonConvert.SerializeObject(FunctionClassObj.GetData("SELECT Call_Status FROM CallStatus WHERE PID=" + SqlNumber(PID)));
     }
 
     [System.Web.Services.WebMethod]
     public static string GetBreaks(string PID)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         return JsonConvert.SerializeObject(FunctionClassObj.GetData("SELECT Agent_Break_Master.Break_Id,Break_Name FROM Agent_Break_Master JOIN Process_Break ON Process_Break.Break_Id=Agent_Break_Master.Break_Id WHERE Agent_Break_Master.Break_Id > 0 AND PID=" + SqlNumber(PID) + " ORDER BY Break_Name "));
     }
 
     [System.Web.Services.WebMethod]
     public static string GetChatLog(string sessionid, string agentsessionid)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         string chatFolder = Path.GetFullPath(HttpContext.Current.Server.MapPath("./chat/"));
         if (!chatFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
         {
@@ -132,7 +132,7 @@ public partial class ClientChat : System.Web.UI.Page
     [System.Web.Services.WebMethod]
     public static string GetChatHistory(string phoneno, string email, string PID)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         string Wherecla = " AND (PO.Email_Id = '" + SqlText(email) + "' OR SAN_EMAIL_ID='" + SqlText(email) + "')";
         if (phoneno != "")
         {
@@ -144,14 +144,14 @@ public partial class ClientChat : System.Web.UI.Page
     [System.Web.Services.WebMethod]
     public static string GetChatHistoryLog(string PID, string LogId)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         
         return JsonConvert.SerializeObject(FunctionClassObj.GetData("SELECT msg,SendBy,Log_Date,Agent_Name,ChatType,Rank() over(order by Convert(date,Log_Date))[Rank] FROM Process_" + SqlNumber(PID) + "_Omni WHERE LogID=" + FunctionClassObj.StringToInt(LogId) + " order by Log_date asc;"));
     }
     [System.Web.Services.WebMethod]
     public static string GetChatShortCuts(string PID, string CID)
     {
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         return JsonConvert.SerializeObject(FunctionClassObj.GetData("SELECT msg,ShortCuts,CID FROM Chat_ShortCuts WHERE PID='" + SqlText(PID) + "' AND CID IN(" + SqlNumberList(CID) + ")"));
     }
     #endregion

@@ -16,7 +16,7 @@ using Newtonsoft.Json.Linq;
 
 public partial class facebookwebhook : System.Web.UI.Page
 {
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
 
     string CID = "";
 

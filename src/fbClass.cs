@@ -10,7 +10,7 @@ using System.Linq;
 
 public class fbClass
 {
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     static string GraphUrl = System.Configuration.ConfigurationManager.AppSettings["FacebookGraphUrl"] ?? "https://graph.facebook.com/";
     public fbClass()
     {
@@ -547,7 +547,7 @@ public class fbClass
             {
                 string strResponse = "";
                 string apiurl = "";
-                FunciotnClass FunctionClassObj = new FunciotnClass();
+                FunctionClass FunctionClassObj = new FunctionClass();
                 try
                 {
                     DataTable dt = FunctionClassObj.GetData("SELECT * FROM OMNI_SETUP WHERE FB_PAGE_ID='" + EscapeSql(Page_ID) + "'");
@@ -614,7 +614,7 @@ public class fbClass
     {
         string strResponse = "";
         string apiurl = "";
-        FunciotnClass FunctionClassObj = new FunciotnClass();
+        FunctionClass FunctionClassObj = new FunctionClass();
         RootObjectFBLead fbLead = new RootObjectFBLead();
         try
         {

@@ -13,7 +13,7 @@ public class Test : System.Web.UI.Page
     protected Label lbl1;
     protected HtmlForm form1;
 
-    FunciotnClass fobj = new FunciotnClass();
+    FunctionClass fobj = new FunctionClass();
     static string TinyUrlApi = System.Configuration.ConfigurationManager.AppSettings["TinyUrlApi"] ?? "https://tinyurl.com/";
 
     protected  DefaultProfile Profile

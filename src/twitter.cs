@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 public class twitter
 {
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     DataTable dtTwitter = new DataTable();
     string ApiUrl = System.Configuration.ConfigurationManager.AppSettings["TwitterApiUrl"] ?? "https://api.twitter.com/";
 

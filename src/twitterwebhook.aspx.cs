@@ -11,7 +11,7 @@ using System.Web;
 
 public partial class twitterwebhook : System.Web.UI.Page
 {
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     string CID = "";
 
     protected void Page_Load(object sender, EventArgs e)

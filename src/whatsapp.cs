@@ -19,7 +19,7 @@ public class whatsapp
 
     public static string ReplyMessageOnWhatsApp(string msg, string ToNumber, string FromNumber, string id)
     {
-        FunciotnClass f = new FunciotnClass();
+        FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
         string postData = "";
@@ -74,7 +74,7 @@ public class whatsapp
 
     public static string SendTemplateMessage(string Tempalate, string ToNumber, string FromNumber, string id)
     {
-        FunciotnClass f = new FunciotnClass();
+        FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
         try
@@ -113,7 +113,7 @@ public class whatsapp
 
     public static string SendTemplateMessageWithAttachment(string Tempalate, string AttachementUrl, string AttachmentName, string UniqueId, string ToNumber, string FromNumber)
     {
-        FunciotnClass f = new FunciotnClass();
+        FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
         try
@@ -159,7 +159,7 @@ public class whatsapp
 
         AttachementUrl = AttachementUrl.Replace(@"\", "/");
         Uri uri = new Uri(AttachementUrl);
-        FunciotnClass f = new FunciotnClass();
+        FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
 
@@ -254,7 +254,7 @@ public class whatsapp
 
     public static string SendMessageWithAttachmentXML(string Message, string AttachementUrl, string AttachmentName, string ToNumber, string FromNumber)
     {
-        FunciotnClass f = new FunciotnClass();
+        FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
 

@@ -5,7 +5,7 @@ using System.Collections.Specialized;
 
 public partial class whatsappwebhook : System.Web.UI.Page
 {
-    FunciotnClass FunctionClassObj = new FunciotnClass();
+    FunctionClass FunctionClassObj = new FunctionClass();
     string CID = "56";
 
     protected void Page_Load(object sender, EventArgs e)

@@ -5,7 +5,7 @@ using System.Configuration;
 using System.Net;
 using System.Net.Mail;
 
-public class FunciotnClass
+public class FunctionClass
 {
     string ConnectionString = ConfigurationManager.ConnectionStrings["DBConnection"].ConnectionString;
 
