@@ -16,7 +16,7 @@ public class ChatHub : Hub
 {
     FunctionClass fnobj = new FunctionClass();
     fbClass FBOBJ = new fbClass();
-    public class OneToOneClientCLass
+    public class OneToOneClientClass
     {
         public string ChatType { get; set; }
         public string Message { get; set; }
@@ -175,7 +175,7 @@ public class ChatHub : Hub
         if (Context.QueryString["AgentsessionId"] == null)
             return;
         DataTable dt = new DataTable();
-        OneToOneClientCLass res = JsonConvert.DeserializeObject<OneToOneClientCLass>(jsonObj);
+        OneToOneClientClass res = JsonConvert.DeserializeObject<OneToOneClientClass>(jsonObj);
         string Recordid = fnobj.ExecuteScalarString(" insert into process_" + fnobj.StringToInt(res.PID) + "_Omni (ChatType, msg, SendBy,session_id,ip) values ('" + SqlSafe(res.ChatType) + "',N'" + res.Message.Replace("'", "") + "','Agent','" + SqlSafe(res.sessionid) + "','" + SqlSafe(res.ip) + "') SELECT SCOPE_IDENTITY()");
 
         if (res.ChatType == "CHAT" || res.ChatType == "CHAT ATTACHMENT")
@@ -329,7 +329,7 @@ public class ChatHub : Hub
 
     public static void SendMsgToAgent(string msg, string from, string sender, string Page_ID, string CID)
     {
-        DataTable dtaitask = new DataTable();
+        DataTable dtAgent = new DataTable();
         FunctionClass fnc = new FunctionClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
         fbClass FBOBJ = new fbClass();
@@ -337,18 +337,18 @@ public class ChatHub : Hub
         string clientName = "";
         string clientEmailid = "";
         string clientPhone = "";
-        dtaitask = fnc.GetData("exec dbo.OMNI_ASSIGN_CHAT 'fb','" + SqlSafe(Page_ID) + "','" + SqlSafe(sender) + "'," + fnc.StringToInt(CID));
+        dtAgent = fnc.GetData("exec dbo.OMNI_ASSIGN_CHAT 'fb','" + SqlSafe(Page_ID) + "','" + SqlSafe(sender) + "'," + fnc.StringToInt(CID));
 
-        if (dtaitask.Rows.Count > 0)
+        if (dtAgent.Rows.Count > 0)
         {
-            if (dtaitask.Rows[0]["FirstFBMsgFlag"].ToString() == "0")
+            if (dtAgent.Rows[0]["FirstFBMsgFlag"].ToString() == "0")
             {
                 dynamic jsonObject = JsonConvert.DeserializeObject(FBOBJ.GetFaceBookUserProfile(Page_ID, sender).Replace("API ERROR Comment:", ""));
                 if (jsonObject.first_name !=null)
                     clientName = jsonObject.first_name;
                 if (jsonObject.last_name != null)
                     clientName += " " + jsonObject.last_name;
-                DataTable dt = fnc.GetData("SELECT Phone_No,SAN_EMAIL_ID,POC.UserName,POC.Email_Id FROM PROCESS_" + dtaitask.Rows[0]["PID"].ToString() + "_Master PM JOIN Process_" + dtaitask.Rows[0]["PID"].ToString() + "_OmniChannel POC ON PM.Master_Id=POC.Master_Id WHERE POC.Channel_Id = '" + SqlSafe(sender) + "'");
+                DataTable dt = fnc.GetData("SELECT Phone_No,SAN_EMAIL_ID,POC.UserName,POC.Email_Id FROM PROCESS_" + dtAgent.Rows[0]["PID"].ToString() + "_Master PM JOIN Process_" + dtAgent.Rows[0]["PID"].ToString() + "_OmniChannel POC ON PM.Master_Id=POC.Master_Id WHERE POC.Channel_Id = '" + SqlSafe(sender) + "'");
                 if (dt.Rows.Count > 0)
                 {
                     clientEmailid = dt.Rows[0]["Email_Id"].ToString();
@@ -375,16 +375,16 @@ public class ChatHub : Hub
             OCL.ClientPhoneNo = clientPhone;
             OCL.ChatTime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
             OCL.AgentSessionid = "";
-            OCL.PID = dtaitask.Rows[0]["PID"].ToString();
+            OCL.PID = dtAgent.Rows[0]["PID"].ToString();
             OCL.CID = CID;
-            OCL.CampaignName = dtaitask.Rows[0]["Campaign_Name"].ToString();
+            OCL.CampaignName = dtAgent.Rows[0]["Campaign_Name"].ToString();
             OCL.ProfileImage = "";
 
 
-            hub.Clients.Client(dtaitask.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
-            GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtaitask.Rows[0]["AgentSessionid"].ToString(), "fb");
-            hub.Clients.Group("Agents").OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, "FB", sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
-            fnc.ExecuteCommand(" insert into process_" + dtaitask.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('FB',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
+            hub.Clients.Client(dtAgent.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
+            GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtAgent.Rows[0]["AgentSessionid"].ToString(), "fb");
+            hub.Clients.Group("Agents").OmniBroadcast(dtAgent.Rows[0]["Agent_Connectionid"].ToString(), msg, "FB", sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtAgent.Rows[0]["AgentSessionid"].ToString(), dtAgent.Rows[0]["PID"].ToString());
+            fnc.ExecuteCommand(" insert into process_" + dtAgent.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('FB',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
 
         }
         else 
@@ -395,7 +395,7 @@ public class ChatHub : Hub
     }
     public static void SendMsgToAgentOmni(string msg, string from, string sender, string Page_ID, string CID, string profileUrl, string Name)
     {
-        DataTable dtaitask = new DataTable();
+        DataTable dtAgent = new DataTable();
         FunctionClass fnc = new FunctionClass();
         fbClass FBOBJ = new fbClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
@@ -404,10 +404,10 @@ public class ChatHub : Hub
         string clientPhone = "";
         if (profileUrl == "Attachment" && from == "facebook")
             msg = FBOBJ.SaveFileFromFB(msg, sender);
-        dtaitask = fnc.GetData("exec dbo.OMNI_ASSIGN_CHAT '" + SqlSafe(from) + "','" + SqlSafe(Page_ID) + "','" + SqlSafe(sender) + "'," + fnc.StringToInt(CID));
-        if (dtaitask.Rows.Count > 0)
+        dtAgent = fnc.GetData("exec dbo.OMNI_ASSIGN_CHAT '" + SqlSafe(from) + "','" + SqlSafe(Page_ID) + "','" + SqlSafe(sender) + "'," + fnc.StringToInt(CID));
+        if (dtAgent.Rows.Count > 0)
         {
-            if (dtaitask.Rows[0]["FirstFBMsgFlag"].ToString() == "0")
+            if (dtAgent.Rows[0]["FirstFBMsgFlag"].ToString() == "0")
             {
                 if (from == "facebook")
                 {
@@ -426,7 +426,7 @@ public class ChatHub : Hub
                     string numbertofind= sender;
                     if (sender.Length > 10)
                         numbertofind = numbertofind.Substring(numbertofind.Length - 10);
-                    dt = fnc.GetData("select SAN_Caller_Name UserName,SAN_EMAIL_ID,Phone_No,'' Email_Id from Process_" + dtaitask.Rows[0]["PID"].ToString() + "_Master where Phone_No='" + SqlSafe(numbertofind) + "'");
+                    dt = fnc.GetData("select SAN_Caller_Name UserName,SAN_EMAIL_ID,Phone_No,'' Email_Id from Process_" + dtAgent.Rows[0]["PID"].ToString() + "_Master where Phone_No='" + SqlSafe(numbertofind) + "'");
                     if (dt.Rows.Count > 0 && dt.Rows[0]["SAN_EMAIL_ID"].ToString() != "")
                     {
                         iswhatsappnumberrefer = false;
@@ -435,7 +435,7 @@ public class ChatHub : Hub
                 if (iswhatsappnumberrefer)
                 {
                     
-                        dt = fnc.GetData("SELECT Phone_No,SAN_EMAIL_ID,POC.UserName,POC.Email_Id FROM PROCESS_" + dtaitask.Rows[0]["PID"].ToString() + "_Master PM JOIN Process_" + dtaitask.Rows[0]["PID"].ToString() + "_OmniChannel POC ON PM.Master_Id=POC.Master_Id WHERE POC.Channel_Id = '" + SqlSafe(sender) + "'");
+                        dt = fnc.GetData("SELECT Phone_No,SAN_EMAIL_ID,POC.UserName,POC.Email_Id FROM PROCESS_" + dtAgent.Rows[0]["PID"].ToString() + "_Master PM JOIN Process_" + dtAgent.Rows[0]["PID"].ToString() + "_OmniChannel POC ON PM.Master_Id=POC.Master_Id WHERE POC.Channel_Id = '" + SqlSafe(sender) + "'");
                     
                 }
                 if (dt.Rows.Count > 0)
@@ -471,14 +471,14 @@ public class ChatHub : Hub
             OCL.ClientPhoneNo = clientPhone;
             OCL.ChatTime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
             OCL.AgentSessionid = "";
-            OCL.PID = dtaitask.Rows[0]["PID"].ToString();
+            OCL.PID = dtAgent.Rows[0]["PID"].ToString();
             OCL.CID = CID;
-            OCL.CampaignName = dtaitask.Rows[0]["Campaign_Name"].ToString();
+            OCL.CampaignName = dtAgent.Rows[0]["Campaign_Name"].ToString();
             OCL.ProfileImage = profileUrl;
-            hub.Clients.Client(dtaitask.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
-            GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtaitask.Rows[0]["AgentSessionid"].ToString(), from);
-            hub.Clients.Group("Agents").OmniBroadcast(dtaitask.Rows[0]["Agent_Connectionid"].ToString(), msg, from, sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), dtaitask.Rows[0]["PID"].ToString());
-            fnc.ExecuteCommand(" insert into process_" + dtaitask.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('" + SqlSafe(from) + "',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
+            hub.Clients.Client(dtAgent.Rows[0]["Agent_Connectionid"].ToString()).OmniMessage(JsonConvert.SerializeObject(OCL));
+            GetXmlFile(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"), msg, "Client", sender, dtAgent.Rows[0]["AgentSessionid"].ToString(), from);
+            hub.Clients.Group("Agents").OmniBroadcast(dtAgent.Rows[0]["Agent_Connectionid"].ToString(), msg, from, sender, Page_ID, DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtAgent.Rows[0]["AgentSessionid"].ToString(), dtAgent.Rows[0]["PID"].ToString());
+            fnc.ExecuteCommand(" insert into process_" + dtAgent.Rows[0]["PID"].ToString() + "_Omni (ChatType, msg, SendBy,session_id) values ('" + SqlSafe(from) + "',N'" + msg.Replace("'", "") + "','User','" + SqlSafe(sender) + "')");
         }   
         else
         {
@@ -652,10 +652,10 @@ public class ChatHub : Hub
     {
         FunctionClass fnc = new FunctionClass();
         IHubContext hub = GlobalHost.ConnectionManager.GetHubContext<ChatHub>();
-        DataTable dtaitask = fnc.GetData("select Agent_Connectionid,AgentSessionid from chat_mapping_master WHERE Sessionid='" + SqlSafe(sender) + "'");
-        if (dtaitask.Rows.Count > 0)
+        DataTable dtAgent = fnc.GetData("select Agent_Connectionid,AgentSessionid from chat_mapping_master WHERE Sessionid='" + SqlSafe(sender) + "'");
+        if (dtAgent.Rows.Count > 0)
         {
-            hub.Clients.Client(dtaitask.Rows[0]["Agent_Connectionid"].ToString()).OmniMessageKeyPress(msg, from, sender, "", from + " User", "", "", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtaitask.Rows[0]["AgentSessionid"].ToString(), "");
+            hub.Clients.Client(dtAgent.Rows[0]["Agent_Connectionid"].ToString()).OmniMessageKeyPress(msg, from, sender, "", from + " User", "", "", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), dtAgent.Rows[0]["AgentSessionid"].ToString(), "");
 
         }
     }
