@@ -401,8 +401,8 @@ public class fbClass
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
             {
                 strResponse = streamReader.ReadToEnd();
-                dynamic stuff = JsonConvert.DeserializeObject(strResponse);
-                FunctionClassObj.ExecuteCommand("UPDATE OMNI_Setup SET Fb_Page_Access_Token='"+ ((Newtonsoft.Json.Linq.JArray)stuff.data).First(p => (string)p["id"] == dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString())["access_token"] + "',Last_Update=GETDATE() WHERE FB_PAGE_ID='"+ EscapeSql(dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
+                dynamic accounts = JsonConvert.DeserializeObject(strResponse);
+                FunctionClassObj.ExecuteCommand("UPDATE OMNI_Setup SET Fb_Page_Access_Token='"+ ((Newtonsoft.Json.Linq.JArray)accounts.data).First(p => (string)p["id"] == dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString())["access_token"] + "',Last_Update=GETDATE() WHERE FB_PAGE_ID='"+ EscapeSql(dtFbDetails.Rows[0]["FB_PAGE_ID"].ToString()) + "'");
                 strResponse = "Page access token updated";
             }
         }
@@ -567,20 +567,20 @@ public class fbClass
                         strResponse = streamReader.ReadToEnd();
 
                         RootObjectFBLead fbLead = JsonConvert.DeserializeObject<RootObjectFBLead>(strResponse);
-                        string aa = "";
-                        string bb = "INSERT INTO FaceBook_LEAD(PID,CID,CREATED_TIME,Id,PAGE_ID";
+                        string insertValues = "";
+                        string insertQuery = "INSERT INTO FaceBook_LEAD(PID,CID,CREATED_TIME,Id,PAGE_ID";
 
-                        aa = aa+ dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + fbLead.created_time.ToString("yyyy-MM-dd HH:mm:ss") + "','" + EscapeSql(fbLead.id) + "','"+ EscapeSql(Page_ID) + "'";
-                        for (int cc = 0; fbLead.field_data.Count > cc; cc++)
+                        insertValues = insertValues+ dt.Rows[0]["PID"].ToString() + "," + dt.Rows[0]["CID"].ToString() + ",'" + fbLead.created_time.ToString("yyyy-MM-dd HH:mm:ss") + "','" + EscapeSql(fbLead.id) + "','"+ EscapeSql(Page_ID) + "'";
+                        for (int i = 0; fbLead.field_data.Count > i; i++)
                         {
-                            bb = bb + ",[" + fbLead.field_data[cc].name.Replace("]", "]]") + "]";
-                            FunctionClassObj.AddColumn("FaceBook_LEAD", fbLead.field_data[cc].name, "NVARCHAR(500)");
-                            aa = aa + ",N'" + String.Join(",", fbLead.field_data[cc].values).Replace("'","") + "'";
+                            insertQuery = insertQuery + ",[" + fbLead.field_data[i].name.Replace("]", "]]") + "]";
+                            FunctionClassObj.AddColumn("FaceBook_LEAD", fbLead.field_data[i].name, "NVARCHAR(500)");
+                            insertValues = insertValues + ",N'" + String.Join(",", fbLead.field_data[i].values).Replace("'","") + "'";
                         }
                         if (fbLead.field_data.Count > 0)
                         {
-                            bb = bb + ") VALUES(" + aa + ")";
-                            FunctionClassObj.ExecuteCommand(bb);
+                            insertQuery = insertQuery + ") VALUES(" + insertValues + ")";
+                            FunctionClassObj.ExecuteCommand(insertQuery);
                         }
                     }
                 }
