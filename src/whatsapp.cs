@@ -35,7 +35,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(msg) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateUnixTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + System.Web.HttpUtility.JavaScriptStringEncode(msg) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
 
                 postData = json;
@@ -72,7 +72,7 @@ public class whatsapp
 
     //Start: Send Broadcast Statis Message
 
-    public static string SendTemplateMessage(string Tempalate, string ToNumber, string FromNumber, string id)
+    public static string SendTemplateMessage(string Template, string ToNumber, string FromNumber, string id)
     {
         FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
@@ -89,7 +89,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Tempalate) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateUnixTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Template) + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -111,7 +111,7 @@ public class whatsapp
 
     }
 
-    public static string SendTemplateMessageWithAttachment(string Tempalate, string AttachementUrl, string AttachmentName, string UniqueId, string ToNumber, string FromNumber)
+    public static string SendTemplateMessageWithAttachment(string Template, string AttachmentUrl, string AttachmentName, string UniqueId, string ToNumber, string FromNumber)
     {
         FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
@@ -128,7 +128,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Tempalate) + "\",\"@MSGTYPE\":\"3\",\"@MEDIADATA\":\"" + AttachementUrl + "\",\"@TYPE\":\"document~" + AttachmentName + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + UniqueId + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateUnixTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"\",\"@TEMPLATEINFO\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Template) + "\",\"@MSGTYPE\":\"3\",\"@MEDIADATA\":\"" + AttachmentUrl + "\",\"@TYPE\":\"document~" + AttachmentName + "\",\"@PROPERTY\": \"0\",\"@ID\": \"1\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + UniqueId + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -154,11 +154,11 @@ public class whatsapp
 
     //Start: Send Message with attachement
 
-    public static string SendMessageWithAttachment(string Message, string AttachementUrl, string AttachmentType, string ToNumber, string FromNumber, string id)
+    public static string SendMessageWithAttachment(string Message, string AttachmentUrl, string AttachmentType, string ToNumber, string FromNumber, string id)
     {
 
-        AttachementUrl = AttachementUrl.Replace(@"\", "/");
-        Uri uri = new Uri(AttachementUrl);
+        AttachmentUrl = AttachmentUrl.Replace(@"\", "/");
+        Uri uri = new Uri(AttachmentUrl);
         FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
         string strResult = "";
@@ -226,7 +226,7 @@ public class whatsapp
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
 
-                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateOAuthTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + base64FileData + "\",\"@TYPE\":\"" + (AttachmentType_Main == "application" ? "document" : AttachmentType_Main) + "\",\"@CAPTION\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Message) + "\",\"@CONTENTTYPE\":\"" + AttachmentType_Main + "/" + AttachmentType + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
+                string json = "{\"@VER\": \"1.2\",\"USER\": {\"@USERNAME\": \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\",\"@PASSWORD\": \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\",\"@UNIXTIMESTAMP\": \"" + CreateUnixTimestamp() + "\"},\"SMS\": [{\"@UDH\": \"0\",\"@CODING\": \"1\",\"@TEXT\": \"" + base64FileData + "\",\"@TYPE\":\"" + (AttachmentType_Main == "application" ? "document" : AttachmentType_Main) + "\",\"@CAPTION\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(Message) + "\",\"@CONTENTTYPE\":\"" + AttachmentType_Main + "/" + AttachmentType + "\",\"@PROPERTY\": \"0\",\"@ID\": \"" + id + "\",\"ADDRESS\": [{\"@FROM\": \"" + FromNumber + "\",\"@TO\": \"" + ToNumber + "\",\"@SEQ\": \"" + id + "\",\"@TAG\": \"some clientside random data\"}]}]}";
 
                 streamWriter.Write(json);
                 streamWriter.Flush();
@@ -252,7 +252,7 @@ public class whatsapp
     //End: Send Message with attachement
 
 
-    public static string SendMessageWithAttachmentXML(string Message, string AttachementUrl, string AttachmentName, string ToNumber, string FromNumber)
+    public static string SendMessageWithAttachmentXML(string Message, string AttachmentUrl, string AttachmentName, string ToNumber, string FromNumber)
     {
         FunctionClass f = new FunctionClass();
         System.Data.DataTable dt1 = f.GetData("SELECT WhatsApp_User_Id, WhatsApp_Pwd FROM Omni_Setup WHERE WhatsAppNo='" + (FromNumber ?? "").Replace("'", "''") + "'");
@@ -269,7 +269,7 @@ public class whatsapp
             request.ContentType = "application/x-www-form-urlencoded";
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
-                string xml = "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><!DOCTYPE MESSAGE SYSTEM \"http://127.0.0.1:8181/psms/dtd/messagev12.dtd\"><MESSAGE VER = \"1.2\" ><USER USERNAME = \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\" PASSWORD = \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\" /><SMS UDH = \"0\" CODING = \"1\" TEXT = \"" + System.Security.SecurityElement.Escape(Message) + "\" MEDIADATA = \"" + System.Security.SecurityElement.Escape(AttachementUrl) + "\" MSGTYPE = \"3\" TYPE = \"document\" PROPERTY = \"0\" ID = \"1\" EMAILTEXT = \"\" ATTACHMENT = \"\" ><ADDRESS FROM = \"" + FromNumber + "\" TO = \"" + ToNumber + "\" EMAIL = \"\" SEQ = \"1\" TAG = \"some client side random data\" /></SMS> </MESSAGE>";
+                string xml = "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?><!DOCTYPE MESSAGE SYSTEM \"http://127.0.0.1:8181/psms/dtd/messagev12.dtd\"><MESSAGE VER = \"1.2\" ><USER USERNAME = \"" + dt1.Rows[0]["WhatsApp_User_Id"].ToString() + "\" PASSWORD = \"" + dt1.Rows[0]["WhatsApp_Pwd"].ToString() + "\" /><SMS UDH = \"0\" CODING = \"1\" TEXT = \"" + System.Security.SecurityElement.Escape(Message) + "\" MEDIADATA = \"" + System.Security.SecurityElement.Escape(AttachmentUrl) + "\" MSGTYPE = \"3\" TYPE = \"document\" PROPERTY = \"0\" ID = \"1\" EMAILTEXT = \"\" ATTACHMENT = \"\" ><ADDRESS FROM = \"" + FromNumber + "\" TO = \"" + ToNumber + "\" EMAIL = \"\" SEQ = \"1\" TAG = \"some client side random data\" /></SMS> </MESSAGE>";
 
                 streamWriter.Write("data=" + System.Web.HttpUtility.UrlEncode(xml) + "&action=send");
                 streamWriter.Flush();
@@ -292,7 +292,7 @@ public class whatsapp
     }
 
 
-    private static string CreateOAuthTimestamp()
+    private static string CreateUnixTimestamp()
     {
         return Convert.ToInt64((DateTime.UtcNow - new DateTime
          (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).ToString();
