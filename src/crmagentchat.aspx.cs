@@ -29,7 +29,7 @@ public partial class ClientChat : System.Web.UI.Page
     {
         get
         {
-            return ((global::System.Web.HttpApplication)(this.Context.ApplicationInstance));
+            return this.Context.ApplicationInstance;
         }
     }
 
@@ -164,7 +164,7 @@ public partial class ClientChat : System.Web.UI.Page
             HttpWebRequestObj.Method = "GET";
             using (var streamReader = new StreamReader(HttpWebRequestObj.GetResponse().GetResponseStream()))
             {
-                var result = streamReader.ReadToEnd();
+                streamReader.ReadToEnd();
             }
         }
         catch

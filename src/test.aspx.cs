@@ -34,17 +34,15 @@ public class Test : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        string mobileNumber = "919000000001".Substring("919000000001".Length - 10);
         whatsapp.SendTemplateMessage("WEBFORM QRY @ CONTACTDESK\r\nName: Rahul Verma\r\nEmail: rahul.verma@mail.example\r\nPhoneNo: 9000000003\r\nCompany: Example Traders\r\nQuery: Softwares Required\r\nLead Sent to => Priya", "919000000001", "919000000002", "32546");
     }
 
     private string GetDomain(string url)
     {
-        string baseUrl = url;
-        int index = baseUrl.IndexOf("//");
+        int index = url.IndexOf("//");
         // With no "//", the whole input is treated as host plus path, so "example.com/a" yields
         // "example.com".
-        string host = index >= 0 ? baseUrl.Substring(index + 2) : baseUrl;
+        string host = index >= 0 ? url.Substring(index + 2) : url;
         return host.Split('/')[0];
     }
 

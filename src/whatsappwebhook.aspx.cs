@@ -39,16 +39,15 @@ public partial class whatsappwebhook : System.Web.UI.Page
                     {
                         Directory.CreateDirectory(System.Web.HttpContext.Current.Server.MapPath(path));
                     }
-                    string ext = System.Web.HttpUtility.UrlDecode(Request.Form["content_type"]);
-                    string filename = System.Web.HttpUtility.UrlDecode(collection["media_data"]);
-                    string subtype = ext.Substring(ext.IndexOf("/") + 1);
+                    string contentType = System.Web.HttpUtility.UrlDecode(Request.Form["content_type"]);
+                    string subtype = contentType.Substring(contentType.IndexOf("/") + 1);
                     if (!IsPlainName(subtype) || ((System.Web.Configuration.CompilationSection)System.Web.Configuration.WebConfigurationManager.GetSection("system.web/compilation")).BuildProviders["." + subtype.ToLower()] != null)
                     {
                         throw new ArgumentException("Invalid content type.");
                     }
-                    string path1 = path + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "Whatsapp." + subtype;
-                    File.WriteAllBytes(Server.MapPath(path1), Convert.FromBase64String(collection["media_data"]));
-                    ChatHub.SendMsgToAgentOmni(System.Web.HttpContext.Current.Request.Url.ToString().Replace("/whatsappwebhook.aspx", "") + "/" + path1.Replace("\\", "/"), "whatsapp", Request.Form["from"], Request.Form["to"], CID, "", "");
+                    string filePath = path + "\\" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "Whatsapp." + subtype;
+                    File.WriteAllBytes(Server.MapPath(filePath), Convert.FromBase64String(collection["media_data"]));
+                    ChatHub.SendMsgToAgentOmni(System.Web.HttpContext.Current.Request.Url.ToString().Replace("/whatsappwebhook.aspx", "") + "/" + filePath.Replace("\\", "/"), "whatsapp", Request.Form["from"], Request.Form["to"], CID, "", "");
                     File.WriteAllText(Server.MapPath(path + "\\txtcontent.txt"), jsondata);
                 }
                 else
