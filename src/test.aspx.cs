@@ -77,17 +77,17 @@ public class Test : System.Web.UI.Page
         
     public string DecodeUtf(string txt)
     {
-        var str = txt.ToArray();
-        byte[] strBytes = new byte[str.Length];
-        for (int j = 0; str.Length > j; j++)
+        var chars = txt.ToArray();
+        byte[] strBytes = new byte[chars.Length];
+        for (int j = 0; chars.Length > j; j++)
         {
             // Each char must fit in one byte; a char above 255 throws OverflowException, which is
             // not caught here.
-            strBytes[j] = Convert.ToByte(str[j]);
+            strBytes[j] = Convert.ToByte(chars[j]);
         }
-        string s1 = Encoding.UTF8.GetString(strBytes);
-        lbl1.Text = s1;
-        return s1;
+        string text = Encoding.UTF8.GetString(strBytes);
+        lbl1.Text = text;
+        return text;
     }
 
     public string SaveFileFromFB(string APIString, string senderid)
@@ -114,10 +114,10 @@ public class Test : System.Web.UI.Page
 
             var myRequest = (HttpWebRequest)WebRequest.Create(APIString);
             var response = (HttpWebResponse)myRequest.GetResponse();
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream stream = new MemoryStream();
             using (response)
-                response.GetResponseStream().CopyTo(stream1);
-            System.IO.File.WriteAllBytes(targetPath, stream1.ToArray());
+                response.GetResponseStream().CopyTo(stream);
+            System.IO.File.WriteAllBytes(targetPath, stream.ToArray());
             status = "";
         }
         catch (Exception ex)
